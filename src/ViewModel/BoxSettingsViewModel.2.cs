@@ -2,10 +2,8 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using Dashboard.Shared.Constants;
 using Dashboard.Shared.Models;
 using Dashboard.Shared.Services;
-using Dashboard.Shared.Services.Protocols;
 
 namespace Dashboard.Shared.ViewModel
 {
@@ -19,6 +17,20 @@ namespace Dashboard.Shared.ViewModel
 
         [ObservableProperty]
         private ObservableCollection<ModbusFormatOption> _modbusRtuFormatOptions = new();
+
+        [ObservableProperty]
+        private bool _wifiSet;
+
+        [ObservableProperty]
+        private bool _wifiEnabled;
+
+        [ObservableProperty]
+        private string _wifiSsid = string.Empty;
+
+        /// <summary>
+        /// Set while cloud upload clears the other data modes.
+        /// </summary>
+        private bool _suppressExclusiveModeChanges;
 
         [ObservableProperty]
         private bool _isModbusTcpFirstRegisterInvalid;

@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using Dashboard.Shared.Models;
 using System.Collections.ObjectModel;
 
 namespace Dashboard.Shared.ViewModel
