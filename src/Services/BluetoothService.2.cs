@@ -128,9 +128,6 @@ public partial class BluetoothService : IDisposable
         return ip;
     }
 
-    private static readonly Lazy<BluetoothService> instance =
-    new Lazy<BluetoothService>(() => new BluetoothService());
-
     /// <summary>
     /// One semaphore with a count of 1 for all instances, so only one holder at a time.
     /// </summary>
@@ -150,7 +147,7 @@ public partial class BluetoothService : IDisposable
     /// [1, 2, 3, 4]. A part with no digits becomes 0, so "1.x" gives [1, 0]. Null or blank input
     /// gives an empty array.
     /// </summary>
-    internal static int[] ParseVersion(string value)
+    internal static int[] ExtractUnsignedVersionParts(string value)
     {
         if (string.IsNullOrWhiteSpace(value))
             return Array.Empty<int>();

@@ -11,10 +11,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Dashboard.Common.Mapping;
-using Dashboard.App.Events;
-using Dashboard.Bluetooth;
-using Dashboard.Bluetooth.Commands;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 
@@ -50,7 +46,7 @@ namespace Dashboard.Shared.Services
                 {
                     // Manual connects tear down any existing session first; status is suppressed
                     // so the user does not see a "disconnected" message for their own action.
-                    await DisconnectAsync(suppressStatus: true);
+                    await DisconnectAsync(manual: false);
                     // A new generation marks reconnect attempts queued for the previous session as
                     // belonging to an older generation.
                     StartNewReconnectGeneration(); // new session started by the user
@@ -139,7 +135,7 @@ namespace Dashboard.Shared.Services
                         DebugPrint($"Inspecting service: {service.Uuid}");
 
                         var characteristicsResult =
-                            await GetCharacteristicsRobustAsync(service, attempts: 3);
+                            await GetCharacteristicsRobustAsync(service, maxAttempts: 3);
 
                         gattCharacteristics.AddRange(characteristicsResult.Characteristics);
 
@@ -321,7 +317,7 @@ namespace Dashboard.Shared.Services
                         if (!_isCleaningUpConnection && currentDevice != null)
                         {
                             DebugPrint("Cleaning BLE resources after OTA disconnect.");
-                            await DisconnectAsync(suppressStatus: false);
+                            await DisconnectAsync(manual: false);
                         }
 
                         DebugPrint("BLE resources fully cleaned after OTA disconnect.");
@@ -344,7 +340,7 @@ namespace Dashboard.Shared.Services
 
                     OnStatusUpdated(sender.Name + " disconnected");
 
-                    await DisconnectAsync(suppressStatus: false);
+                    await DisconnectAsync(manual: false);
 
                     DebugPrint("Waiting 5000 ms after unexpected-disconnect cleanup before reconnect.");
                     // Gives the box time to settle after cleanup before a reconnect is requested;

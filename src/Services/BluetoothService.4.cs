@@ -356,7 +356,7 @@ public partial class BluetoothService : IDisposable
     /// straight to the final throw, with no inner exception.
     /// </summary>
     private async Task<GattCharacteristicsResult>
-    GetCharacteristicsWithRetryAsync(
+    GetCharacteristicsRobustAsync(
         GattDeviceService service,
         int maxAttempts)
     {

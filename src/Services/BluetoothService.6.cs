@@ -1,4 +1,3 @@
-using ManagedNativeWifi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -7,7 +6,6 @@ using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading.Tasks;
-using Windows.ApplicationModel.Calls;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
@@ -21,7 +19,7 @@ namespace Dashboard.Shared.Services
         /// Only characteristics that ShouldSubscribeForCurrentFirmware accepts for the current
         /// firmware mode are enabled. A failure on one characteristic does not abort the others.
         /// </summary>
-        private async Task SubscribeToNotifyCharacteristicsAsync()
+        private async Task SubscribeForDetectedFirmwareAsync()
         {
             DebugPrint($"Subscribing notify characteristics for firmware mode: {CurrentFirmwareMode}");
 
@@ -223,8 +221,8 @@ namespace Dashboard.Shared.Services
             // Wait for any pending disconnect/cleanup before touching the GATT layer.
             await WaitForCleanupBeforeGattOperationAsync(
                 $"WriteOtaUtf8RobustAsync({uuid})",
-                maxWaitMs: 10000,
-                settleMs: 200);
+                timeoutMs: 10000,
+                delayMs: 200);
 
             // Serialize GATT operations.
             await _gattOperationLock.WaitAsync();
@@ -239,8 +237,8 @@ namespace Dashboard.Shared.Services
                     // checked again once the lock is held.
                     await WaitForCleanupBeforeGattOperationAsync(
                         $"WriteOtaUtf8RobustAsync({uuid}) after GATT lock",
-                        maxWaitMs: 10000,
-                        settleMs: 200);
+                        timeoutMs: 10000,
+                        delayMs: 200);
                 }
 
                 // This check runs after the cleanup wait because a disconnect that ran during the
