@@ -93,14 +93,7 @@ public sealed class SimulatedBox : IDisposable
     /// <summary>How long the box is gone while it reboots.</summary>
     public TimeSpan RebootTime { get; set; } = TimeSpan.FromSeconds(1);
 
-    public bool IsAdvertising { get { lock (Sync) return advertising; } }
-
     public bool IsPaired { get { lock (Sync) return paired; } }
-
-    public bool IsAuthenticated { get { lock (Sync) return authenticated; } }
-
-    /// <summary>Whether a link (an opened device, not disposed, not dropped) is up.</summary>
-    public bool IsConnected { get { lock (Sync) return links.Count > 0; } }
 
     /// <summary>The stored text (box side: no authentication). Throws for a characteristic the box lacks.</summary>
     public string Read(string uuid)
