@@ -11,6 +11,12 @@ namespace Dashboard.Tests
     /// </summary>
     internal static class TestDatabase
     {
+        /// <summary>
+        /// No test touches the user's own database, even one that never asks for a folder.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void UseTemporaryFolderFromTheStart() => UseNewFolder();
+
         public static string UseNewFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "dashboard-tests", Guid.NewGuid().ToString("N"));
