@@ -8,8 +8,6 @@ namespace Windows.Devices.Bluetooth.Advertisement;
 
 public enum BluetoothLEScanningMode { Passive, Active }
 
-public enum BluetoothLEAdvertisementWatcherStatus { Created, Started, Stopped }
-
 public sealed class BluetoothLEAdvertisement
 {
     internal BluetoothLEAdvertisement(string localName) => LocalName = localName;
@@ -37,8 +35,6 @@ public sealed class BluetoothLEAdvertisementWatcher
 
     public BluetoothLEScanningMode ScanningMode { get; set; }
 
-    public BluetoothLEAdvertisementWatcherStatus Status { get; private set; }
-
     public event TypedEventHandler<BluetoothLEAdvertisementWatcher, BluetoothLEAdvertisementReceivedEventArgs> Received;
 
     public void Start()
@@ -49,7 +45,6 @@ public sealed class BluetoothLEAdvertisementWatcher
                 return;
 
             scanning = new CancellationTokenSource();
-            Status = BluetoothLEAdvertisementWatcherStatus.Started;
             _ = Task.Run(() => ScanAsync(scanning.Token));
         }
     }
@@ -60,8 +55,6 @@ public sealed class BluetoothLEAdvertisementWatcher
         {
             scanning?.Cancel();
             scanning = null;
-            if (Status == BluetoothLEAdvertisementWatcherStatus.Started)
-                Status = BluetoothLEAdvertisementWatcherStatus.Stopped;
         }
     }
 

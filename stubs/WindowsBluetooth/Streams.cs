@@ -61,20 +61,12 @@ namespace System.Runtime.InteropServices.WindowsRuntime
 
 namespace Windows.Security.Cryptography
 {
-    public enum BinaryStringEncoding { Utf8, Utf16LE, Utf16BE }
+    public enum BinaryStringEncoding { Utf8 }
 
     public static class CryptographicBuffer
     {
-        public static IBuffer ConvertStringToBinary(string value, BinaryStringEncoding encoding)
-        {
-            Encoding text = encoding switch
-            {
-                BinaryStringEncoding.Utf16LE => Encoding.Unicode,
-                BinaryStringEncoding.Utf16BE => Encoding.BigEndianUnicode,
-                _ => Encoding.UTF8
-            };
-            return new Dashboard.Stubs.ByteBuffer(text.GetBytes(value));
-        }
+        public static IBuffer ConvertStringToBinary(string value, BinaryStringEncoding encoding) =>
+            new Dashboard.Stubs.ByteBuffer(Encoding.UTF8.GetBytes(value));
     }
 }
 
