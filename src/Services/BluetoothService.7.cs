@@ -86,7 +86,8 @@ namespace Dashboard.Shared.Services
 
         /// <summary>
         /// Stops the scan, opens the device by address, pairs it and connects. A device that was not
-        /// paired before is reopened after pairing, so the connection uses the paired object.
+        /// paired before is reopened after pairing, so the connection uses the paired object. A
+        /// failure leaves no device behind and is rethrown.
         /// </summary>
         public async Task ConnectAsync(ulong address)
         {
@@ -98,21 +99,44 @@ namespace Dashboard.Shared.Services
                 throw new InvalidOperationException($"Bluetooth device {address} could not be opened.");
             DebugPrint($"BLE device opened: {device.Name} [{device.BluetoothAddress}]");
 
-            bool wasPaired = device.DeviceInformation.Pairing.IsPaired;
-
-            if (!await PairDeviceAsync(device))
-                throw new InvalidOperationException($"Pairing with {device.Name} failed.");
-
-            if (!wasPaired)
+            try
             {
-                DebugPrint("Device was paired just now. Reopening it.");
-                BluetoothLEDevice paired = await ReopenPairedDeviceAsync(device);
+                bool wasPaired = device.DeviceInformation.Pairing.IsPaired;
+
+                if (!await PairDeviceAsync(device))
+                    throw new InvalidOperationException($"Pairing with {device.Name} failed.");
+
+                if (!wasPaired)
+                {
+                    DebugPrint("Device was paired just now. Reopening it.");
+                    BluetoothLEDevice paired = await ReopenPairedDeviceAsync(device);
+                    device.Dispose();
+                    device = paired;
+                    DebugPrint("Paired device reopened.");
+                }
+            }
+            catch
+            {
+                DebugPrint("Pairing or reopening failed. Disposing the opened device.");
                 device.Dispose();
-                device = paired;
-                DebugPrint("Paired device reopened.");
+                throw;
             }
 
-            await ConnectToDeviceAsync(device);
+            try
+            {
+                await ConnectToDeviceAsync(device);
+            }
+            catch (Exception ex)
+            {
+                // A failed setup is torn down as a manual disconnect, so nothing reconnects to it.
+                DebugPrint($"Connection setup failed: {ex.Message}. Tearing the session down.");
+
+                if (currentDevice == device)
+                    await DisconnectAsync(manual: true);
+                else
+                    device.Dispose();
+                throw;
+            }
             DebugPrint($"ConnectAsync finished for {device.Name}.");
         }
 
@@ -657,8 +681,9 @@ namespace Dashboard.Shared.Services
 
         /// <summary>
         /// One at a time. Waits up to 30 s for the reboot disconnect, then every 2 s, up to 30
-        /// times, opens the box by address and connects. Clears the expected-reboot flag and, for
-        /// an app update, verifies the installed version. Nothing is thrown out of it.
+        /// times, opens the box by address and connects; it stops once its reconnect generation is
+        /// stale. Clears the expected-reboot flag and, for an app update, verifies the installed
+        /// version. Nothing is thrown out of it.
         /// </summary>
         private async Task ReconnectAfterExpectedOtaRebootAsync(ulong address, string name, bool expectAppUpdate)
         {
@@ -667,6 +692,9 @@ namespace Dashboard.Shared.Services
                 DebugPrint("OTA reconnect already running. Request ignored.");
                 return;
             }
+
+            // A manual disconnect starts a new generation too.
+            int generation = Volatile.Read(ref reconnectGeneration);
 
             try
             {
@@ -684,6 +712,13 @@ namespace Dashboard.Shared.Services
                 for (int attempt = 1; attempt <= 30 && !connected; attempt++)
                 {
                     await Task.Delay(2000);
+
+                    if (generation != Volatile.Read(ref reconnectGeneration))
+                    {
+                        DebugPrint($"OTA reconnect generation {generation} is stale. Stopping.");
+                        return;
+                    }
+
                     BluetoothLEDevice? device = null;
 
                     try

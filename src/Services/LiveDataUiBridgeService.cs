@@ -66,7 +66,9 @@ namespace Dashboard.Shared.Services
                 .Select(part => double.TryParse(part, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ? value : double.NaN)
                 .ToArray();
 
-            uiContext.Post(_ => ShowValues(parts, values), null);
+            // The lock runs the updates one at a time where posts run on several threads (no UI
+            // context).
+            uiContext.Post(_ => { lock (Sensors) ShowValues(parts, values); }, null);
 
             if (bluetoothService.IsLoggingEnabled)
             {

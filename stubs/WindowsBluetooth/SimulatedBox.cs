@@ -1,5 +1,5 @@
 // Stand-in for the measuring box itself, behind the Windows Bluetooth stand-in of the net10.0
-// flavour (DESIGN §4); the real program talks to a real box through the Windows SDK. The box
+// flavour; the real program talks to a real box through the Windows SDK. The box
 // advertises, keeps its GATT table as stored text and acts on a few writes (authentication, Wi-Fi,
 // OTA). Tests drive it through Read, Write, Notify and DropLink.
 #nullable enable

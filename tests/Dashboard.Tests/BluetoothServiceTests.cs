@@ -52,6 +52,7 @@ namespace Dashboard.Tests
 
             Assert.False(connected);
             Assert.False(session.Service.IsAuthenticated);
+            Assert.Null(session.Service.currentDevice);
         }
 
         [Fact]
@@ -149,6 +150,22 @@ namespace Dashboard.Tests
             await Task.Delay(1000);
 
             Assert.Null(session.Service.currentDevice);
+            Assert.False(reconnected);
+        }
+
+        [Fact]
+        public async Task ManualDisconnect_AfterConfigurationReboot_StopsTheRebootReconnect()
+        {
+            using var session = new BoxSession();
+            await session.ConnectAsync();
+            bool reconnected = false;
+            session.Service.DeviceConnected += _ => reconnected = true;
+
+            await session.Service.TriggerConfigurationRebootAsync();
+            await BoxSession.WaitUntil(() => Task.FromResult(session.Service.currentDevice == null));
+            await session.Service.DisconnectAsync(manual: true);
+            await Task.Delay(4000);
+
             Assert.False(reconnected);
         }
 
