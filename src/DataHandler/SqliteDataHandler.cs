@@ -206,9 +206,10 @@ namespace Dashboard.Shared.DataHandler
                 if (dataList.Count > maxPoints)
                 {
                     List<GraphDataModel> downsampledDataList = new List<GraphDataModel>();
-                    // With a span the interval is in seconds. For a 1 hour span and maxPoints
-                    // 1000, that is 3600 / 1000 = 3.6 s between kept points.
-                    double interval = filterSpan.HasValue ? filterSpan.Value.TotalSeconds / maxPoints : dataList.Count / maxPoints;
+                    // The interval is in seconds. For a 1 hour span and maxPoints 1000, that is
+                    // 3600 / 1000 = 3.6 s between kept points; without a span the data's own time
+                    // range is divided.
+                    double interval = filterSpan.HasValue ? filterSpan.Value.TotalSeconds / maxPoints : (dataList.Last().DateTimeInsert - dataList.First().DateTimeInsert).TotalSeconds / maxPoints;
 
                     // The list cannot be empty here, because its count exceeds maxPoints.
                     DateTime currentTime = dataList.First().DateTimeInsert;
@@ -225,8 +226,9 @@ namespace Dashboard.Shared.DataHandler
                         }
                     }
 
-                    // Add the last data point
-                    downsampledDataList.Add(dataList.Last());
+                    // Add the last data point, unless the loop kept it already
+                    if (downsampledDataList.Last() != dataList.Last())
+                        downsampledDataList.Add(dataList.Last());
 
                     return downsampledDataList;
                 }

@@ -152,10 +152,11 @@ public partial class BluetoothService : IDisposable
                     {
                         // Bağlantıyı koru bayrağını kapat
                         session.MaintainConnection = false;
+                        var deviceId = session.DeviceId;
                         session.Dispose();
 
                         DebugPrint(
-                            $"GattSession closed for DeviceId: {session.DeviceId}");
+                            $"GattSession closed for DeviceId: {deviceId}");
                     }
                     catch (Exception ex)
                     {

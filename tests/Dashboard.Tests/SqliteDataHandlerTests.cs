@@ -62,6 +62,18 @@ namespace Dashboard.Tests
             Assert.InRange(rows.Count, 2, 12);
             Assert.Equal(0, rows.First().Temperature);
             Assert.Equal(49, rows.Last().Temperature);
+
+            // Without a span the readings spread over days are thinned too.
+            DateTime daysAgo = DateTime.Now.AddHours(-60);
+            for (int i = 0; i < 50; i++)
+            {
+                await Insert("FOIL-B", "Sensor 1", i, daysAgo.AddHours(i));
+            }
+
+            var all = await SqliteDataHandler.GetTemperatureData("FOIL-B", "Sensor 1", maxPoints: 10);
+
+            Assert.InRange(all.Count, 2, 12);
+            Assert.Equal(49, all.Last().Temperature);
         }
 
         [Fact]
