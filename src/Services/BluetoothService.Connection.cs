@@ -191,11 +191,11 @@ namespace Dashboard.Shared.Services
                     await SubscribeForDetectedFirmwareAsync();
 
                     // Test read of TEMPRES after subscription for diagnostics.
-                    if (HasCharacteristic("7d988049-2c7c-474b-a4cb-9e36fe820a3c"))
+                    if (HasCharacteristic(BleUuids.TemperatureResistance))
                     {
                         try
                         {
-                            var tempresAfterSubscription = await ReadUtf8Async("7d988049-2c7c-474b-a4cb-9e36fe820a3c");
+                            var tempresAfterSubscription = await ReadUtf8Async(BleUuids.TemperatureResistance);
                             DebugPrint($"TEMPRES test read after subscription: '{tempresAfterSubscription}'");
                         }
                         catch (Exception tempresEx)

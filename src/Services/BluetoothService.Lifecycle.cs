@@ -256,7 +256,7 @@ namespace Dashboard.Shared.Services
         {
             DebugPrint("Detecting firmware mode.");
 
-            SetFirmwareMode(HasCharacteristic("7d988041-2c70-474b-a4cb-9e36fe820a3c")
+            SetFirmwareMode(HasCharacteristic(BleUuids.AuthChallenge)
                 ? BoxFirmwareMode.ModernUnknownVersion
                 : BoxFirmwareMode.LegacyUnauthenticated);
 
@@ -274,7 +274,7 @@ namespace Dashboard.Shared.Services
                 try
                 {
                     DebugPrint($"Reading firmware version for detection, attempt {attempt}/{attempts}.");
-                    string version = (await ReadUtf8Async("7d988044-2c7c-474b-a4cb-9e36fe820a3c")).Trim();
+                    string version = (await ReadUtf8Async(BleUuids.FirmwareVersion)).Trim();
                     DebugPrint($"Firmware version for detection: '{version}'");
                     return version;
                 }
@@ -304,14 +304,14 @@ namespace Dashboard.Shared.Services
                 try
                 {
                     DebugPrint($"Authentication attempt {attempt}/{attempts}: reading challenge.");
-                    string challenge = await ReadUtf8Async("7d988041-2c70-474b-a4cb-9e36fe820a3c");
+                    string challenge = await ReadUtf8Async(BleUuids.AuthChallenge);
                     byte[] hash = HMACSHA256.HashData(Encoding.UTF8.GetBytes(AuthSharedSecret), Encoding.UTF8.GetBytes(challenge));
 
                     DebugPrint("Writing authentication response.");
-                    await WriteUtf8Async("7d988042-2c70-474b-a4cb-9e36fe820a3c", Convert.ToHexStringLower(hash));
+                    await WriteUtf8Async(BleUuids.AuthResponse, Convert.ToHexStringLower(hash));
 
                     DebugPrint("Reading authentication state.");
-                    string state = (await ReadUtf8Async("7d988043-2c70-474b-a4cb-9e36fe820a3c")).Trim();
+                    string state = (await ReadUtf8Async(BleUuids.AuthState)).Trim();
 
                     if (state == "1")
                     {
@@ -406,11 +406,11 @@ namespace Dashboard.Shared.Services
 
                 DebugPrint($"Notification <- UUID={sender.Uuid}, Value='{text}', First={firstPacket}");
 
-                if (sender.Uuid == Guid.Parse("7d988043-2c7c-474b-a4cb-9e36fe820a3c"))
+                if (sender.Uuid == Guid.Parse(BleUuids.Temperature))
                 {
                     RawDataReceived?.Invoke(text);
                 }
-                else if (sender.Uuid == Guid.Parse("7d988041-2c7c-474b-a4cb-9e36fe820a3c") &&
+                else if (sender.Uuid == Guid.Parse(BleUuids.LogTime) &&
                          int.TryParse(text.Trim(), out int seconds))
                 {
                     _currentBoxLoggingTimeSeconds = seconds;
@@ -429,7 +429,7 @@ namespace Dashboard.Shared.Services
         /// </summary>
         private async Task SyncBleDataStreamExpectationFromDeviceAsync()
         {
-            if (!HasCharacteristic("7d988041-2d03-474b-a4cb-9e36fe820a3c"))
+            if (!HasCharacteristic(BleUuids.BleDataStreamEn))
             {
                 DebugPrint("No BLE stream flag on this device. Expectation kept.");
                 return;
@@ -438,7 +438,7 @@ namespace Dashboard.Shared.Services
             try
             {
                 DebugPrint("Reading the BLE stream flag.");
-                string raw = await ReadUtf8Async("7d988041-2d03-474b-a4cb-9e36fe820a3c");
+                string raw = await ReadUtf8Async(BleUuids.BleDataStreamEn);
                 SetBleDataStreamExpectation(ParseBleBoolean(raw), "device BLE stream flag", force: false);
             }
             catch (Exception ex)

@@ -28,20 +28,20 @@ public partial class BluetoothService : IDisposable
         // SSID, password and the "set" flag are written in this order, with 200 ms pauses between
         // them. A null SSID or password is sent as an empty string.
         await WriteUtf8WithRetryAsync(
-            "7d988042-2c7e-474b-a4cb-9e36fe820a3c",
+            BleUuids.WifiSsid,
             ssid ?? string.Empty);
 
         await Task.Delay(200);
 
         await WriteUtf8WithRetryAsync(
-            "7d988043-2c7e-474b-a4cb-9e36fe820a3c",
+            BleUuids.WifiPsk,
             password ?? string.Empty);
 
         await Task.Delay(200);
 
         // The "set" flag goes out only after both credentials are written.
         await WriteUtf8WithRetryAsync(
-            "7d988040-2c7e-474b-a4cb-9e36fe820a3c",
+            BleUuids.WifiSet,
             wifiSet ? "1" : "0");
 
         if (wifiEnabled)
@@ -56,7 +56,7 @@ public partial class BluetoothService : IDisposable
             // With Wi-Fi enabled, the pipeline is switched off and on again so the device applies
             // the new credentials. The one-second pause lies between the two writes.
             await WriteBool01Async(
-                "7d988041-2c7e-474b-a4cb-9e36fe820a3c",
+                BleUuids.WifiEn,
                 false);
 
             DebugPrint("Wi-Fi pipeline disable write completed.");
@@ -66,7 +66,7 @@ public partial class BluetoothService : IDisposable
             DebugPrint("About to re-enable Wi-Fi pipeline.");
 
             await WriteBool01Async(
-                "7d988041-2c7e-474b-a4cb-9e36fe820a3c",
+                BleUuids.WifiEn,
                 true);
 
             DebugPrint(
@@ -78,7 +78,7 @@ public partial class BluetoothService : IDisposable
 
             // With Wi-Fi not enabled, the enable flag is still written as false on every save.
             await WriteBool01Async(
-                "7d988041-2c7e-474b-a4cb-9e36fe820a3c",
+                BleUuids.WifiEn,
                 false);
         }
 
@@ -92,10 +92,10 @@ public partial class BluetoothService : IDisposable
         DebugPrint("Refreshing Wi-Fi status started.");
 
         // The four characteristics are read in sequence, one after another.
-        string wifiSetRaw = await ReadUtf8Async("7d988040-2c7e-474b-a4cb-9e36fe820a3c");
-        string wifiEnRaw  = await ReadUtf8Async("7d988041-2c7e-474b-a4cb-9e36fe820a3c");
-        string status     = await ReadUtf8Async("7d988044-2c7e-474b-a4cb-9e36fe820a3c");
-        string ip         = await ReadUtf8Async("7d988045-2c7e-474b-a4cb-9e36fe820a3c");
+        string wifiSetRaw = await ReadUtf8Async(BleUuids.WifiSet);
+        string wifiEnRaw  = await ReadUtf8Async(BleUuids.WifiEn);
+        string status     = await ReadUtf8Async(BleUuids.WifiStatus);
+        string ip         = await ReadUtf8Async(BleUuids.WifiIp);
 
         // The device may report flags as "1" or "true" in any case. Any other value, including an
         // empty read, counts as false.
@@ -120,10 +120,10 @@ public partial class BluetoothService : IDisposable
 
         // Returns an empty string when the device lacks the IP characteristic, rather than
         // attempting the read.
-        if (!HasCharacteristic("7d988045-2c7e-474b-a4cb-9e36fe820a3c"))
+        if (!HasCharacteristic(BleUuids.NetworkCurrentIp))
             return string.Empty;
 
-        string ip = await ReadUtf8Async("7d988045-2c7e-474b-a4cb-9e36fe820a3c");
+        string ip = await ReadUtf8Async(BleUuids.NetworkCurrentIp);
         DebugPrint($"Current active network IP read: {ip}");
         return ip;
     }

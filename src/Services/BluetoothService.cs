@@ -292,7 +292,7 @@ namespace Dashboard.Shared.Services
         public async Task<string> ReadFirmwareVersionAsync()
         {
             await EnsureAuthenticatedAsync();
-            return await ReadUtf8Async("7d988044-2c7c-474b-a4cb-9e36fe820a3c");
+            return await ReadUtf8Async(BleUuids.FirmwareVersion);
         }
 
         /// <summary>
@@ -301,13 +301,13 @@ namespace Dashboard.Shared.Services
         /// </summary>
         public bool HasOtaCharacteristics()
         {
-            return HasCharacteristic("7d988045-2c7c-474b-a4cb-9e36fe820a3c") &&
-                   HasCharacteristic("7d988044-2c7c-474b-a4cb-9e36fe820a3c") &&
-                   HasCharacteristic("7d988040-2d0b-474b-a4cb-9e36fe820a3c") &&
-                   HasCharacteristic("7d988041-2d0b-474b-a4cb-9e36fe820a3c") &&
-                   HasCharacteristic("7d988042-2d0b-474b-a4cb-9e36fe820a3c") &&
-                   HasCharacteristic("7d988043-2d0b-474b-a4cb-9e36fe820a3c") &&
-                   HasCharacteristic("7d988044-2d0b-474b-a4cb-9e36fe820a3c");
+            return HasCharacteristic(BleUuids.HardwareVersion) &&
+                   HasCharacteristic(BleUuids.FirmwareVersion) &&
+                   HasCharacteristic(BleUuids.OtaStatus) &&
+                   HasCharacteristic(BleUuids.OtaAction) &&
+                   HasCharacteristic(BleUuids.OtaSelectedVersion) &&
+                   HasCharacteristic(BleUuids.OtaSelectedSha256) &&
+                   HasCharacteristic(BleUuids.OtaSelectedUrl);
         }
         /// <summary>
         /// Needs only the action characteristic, since the configuration reboot sends a command
@@ -315,20 +315,20 @@ namespace Dashboard.Shared.Services
         /// </summary>
         public bool HasConfigurationRebootSupport()
         {
-            return HasCharacteristic("7d988041-2d0b-474b-a4cb-9e36fe820a3c");
+            return HasCharacteristic(BleUuids.OtaAction);
         }
 
         public async Task<string> ReadHardwareVersionAsync()
         {
             await EnsureAuthenticatedAsync();
 
-            if (!HasCharacteristic("7d988045-2c7c-474b-a4cb-9e36fe820a3c"))
+            if (!HasCharacteristic(BleUuids.HardwareVersion))
             {
                 throw new InvalidOperationException(
                     "Hardware version characteristic is not available on this device.");
             }
 
-            string hardware = await ReadUtf8Async("7d988045-2c7c-474b-a4cb-9e36fe820a3c");
+            string hardware = await ReadUtf8Async(BleUuids.HardwareVersion);
 
             hardware = hardware?.Trim() ?? string.Empty;
 
@@ -341,13 +341,13 @@ namespace Dashboard.Shared.Services
         {
             await EnsureAuthenticatedAsync();
 
-            if (!HasCharacteristic("7d988040-2d0b-474b-a4cb-9e36fe820a3c"))
+            if (!HasCharacteristic(BleUuids.OtaStatus))
             {
                 throw new InvalidOperationException(
                     "OTA status characteristic is not available on this device.");
             }
 
-            string status = await ReadUtf8Async("7d988040-2d0b-474b-a4cb-9e36fe820a3c");
+            string status = await ReadUtf8Async(BleUuids.OtaStatus);
 
             status = status?.Trim() ?? string.Empty;
 
@@ -364,13 +364,13 @@ namespace Dashboard.Shared.Services
         {
             await EnsureAuthenticatedAsync();
 
-            if (!HasCharacteristic("7d988045-2d0b-474b-a4cb-9e36fe820a3c"))
+            if (!HasCharacteristic(BleUuids.OtaAllowBeta))
             {
                 DebugPrint("OTA allow-beta characteristic is not available. Defaulting to false.");
                 return false;
             }
 
-            string raw = await ReadUtf8Async("7d988045-2d0b-474b-a4cb-9e36fe820a3c");
+            string raw = await ReadUtf8Async(BleUuids.OtaAllowBeta);
             bool enabled = ParseBleBoolean(raw);
 
             DebugPrint($"OTA allow beta read: {enabled}");
@@ -382,7 +382,7 @@ namespace Dashboard.Shared.Services
         {
             await EnsureAuthenticatedAsync();
 
-            if (!HasCharacteristic("7d988045-2d0b-474b-a4cb-9e36fe820a3c"))
+            if (!HasCharacteristic(BleUuids.OtaAllowBeta))
             {
                 throw new InvalidOperationException(
                     "OTA beta policy characteristic is not available on this device.");
@@ -390,19 +390,19 @@ namespace Dashboard.Shared.Services
 
             DebugPrint($"Writing OTA allow beta = {enabled}");
 
-            await WriteBool01Async("7d988045-2d0b-474b-a4cb-9e36fe820a3c", enabled);
+            await WriteBool01Async(BleUuids.OtaAllowBeta, enabled);
 
             DebugPrint("OTA allow-beta policy written successfully.");
         }
 
         public bool HasOtaAllowBetaCharacteristic()
         {
-            return HasCharacteristic("7d988045-2d0b-474b-a4cb-9e36fe820a3c");
+            return HasCharacteristic(BleUuids.OtaAllowBeta);
         }
 
         public bool HasOtaAllowRegressionCharacteristic()
         {
-            return HasCharacteristic("7d988046-2d0b-474b-a4cb-9e36fe820a3c");
+            return HasCharacteristic(BleUuids.OtaAllowRegression);
         }
 
         /// <summary>
@@ -413,13 +413,13 @@ namespace Dashboard.Shared.Services
         {
             await EnsureAuthenticatedAsync();
 
-            if (!HasCharacteristic("7d988046-2d0b-474b-a4cb-9e36fe820a3c"))
+            if (!HasCharacteristic(BleUuids.OtaAllowRegression))
             {
                 DebugPrint("OTA allow-regression characteristic is not available. Defaulting to false.");
                 return false;
             }
 
-            string raw = await ReadUtf8Async("7d988046-2d0b-474b-a4cb-9e36fe820a3c");
+            string raw = await ReadUtf8Async(BleUuids.OtaAllowRegression);
             bool enabled = ParseBleBoolean(raw);
 
             DebugPrint($"OTA allow regression read: {enabled}");
@@ -431,7 +431,7 @@ namespace Dashboard.Shared.Services
         {
             await EnsureAuthenticatedAsync();
 
-            if (!HasCharacteristic("7d988046-2d0b-474b-a4cb-9e36fe820a3c"))
+            if (!HasCharacteristic(BleUuids.OtaAllowRegression))
             {
                 throw new InvalidOperationException(
                     "OTA firmware regression characteristic is not available on this device.");
@@ -439,7 +439,7 @@ namespace Dashboard.Shared.Services
 
             DebugPrint($"Writing OTA allow regression = {enabled}");
 
-            await WriteBool01Async("7d988046-2d0b-474b-a4cb-9e36fe820a3c", enabled);
+            await WriteBool01Async(BleUuids.OtaAllowRegression, enabled);
 
             DebugPrint("OTA allow-regression policy written successfully.");
         }
@@ -570,32 +570,32 @@ namespace Dashboard.Shared.Services
             // Writes go in the order version, hash, URL, with 150 ms pauses between them. Nothing
             // is checked until all three are written and read back.
             await WriteOtaUtf8RobustAsync(
-                "7d988042-2d0b-474b-a4cb-9e36fe820a3c",
+                BleUuids.OtaSelectedVersion,
                 version);
 
             await Task.Delay(150);
 
             await WriteOtaUtf8RobustAsync(
-                "7d988043-2d0b-474b-a4cb-9e36fe820a3c",
+                BleUuids.OtaSelectedSha256,
                 sha256);
 
             await Task.Delay(150);
 
             await WriteOtaUtf8RobustAsync(
-                "7d988044-2d0b-474b-a4cb-9e36fe820a3c",
+                BleUuids.OtaSelectedUrl,
                 downloadUrl);
 
             DebugPrint(
                 "OTA metadata written. Reading it back for verification.");
 
             string versionReadback = (await ReadUtf8Async(
-                "7d988042-2d0b-474b-a4cb-9e36fe820a3c"))?.Trim() ?? string.Empty;
+                BleUuids.OtaSelectedVersion))?.Trim() ?? string.Empty;
 
             string shaReadback = (await ReadUtf8Async(
-                "7d988043-2d0b-474b-a4cb-9e36fe820a3c"))?.Trim().ToLowerInvariant() ?? string.Empty;
+                BleUuids.OtaSelectedSha256))?.Trim().ToLowerInvariant() ?? string.Empty;
 
             string urlReadback = (await ReadUtf8Async(
-                "7d988044-2d0b-474b-a4cb-9e36fe820a3c"))?.Trim() ?? string.Empty;
+                BleUuids.OtaSelectedUrl))?.Trim() ?? string.Empty;
 
             DebugPrint(
                 $"OTA staging readback. Version='{versionReadback}', " +
@@ -651,7 +651,7 @@ namespace Dashboard.Shared.Services
         {
             await EnsureAuthenticatedAsync();
 
-            if (!HasCharacteristic("7d988041-2d0b-474b-a4cb-9e36fe820a3c"))
+            if (!HasCharacteristic(BleUuids.OtaAction))
                 throw new InvalidOperationException("OTA action characteristic is not available on this device.");
 
             if (currentDevice == null)
@@ -669,7 +669,7 @@ namespace Dashboard.Shared.Services
             try
             {
                 await WriteOtaUtf8RobustAsync(
-                    "7d988041-2d0b-474b-a4cb-9e36fe820a3c",
+                    BleUuids.OtaAction,
                     "install_selected");
 
                 DebugPrint("OTA install_selected command acknowledged successfully.");
@@ -887,7 +887,7 @@ namespace Dashboard.Shared.Services
         {
             await EnsureAuthenticatedAsync();
 
-            if (!HasCharacteristic("7d988041-2d0b-474b-a4cb-9e36fe820a3c"))
+            if (!HasCharacteristic(BleUuids.OtaAction))
                 throw new InvalidOperationException("OTA action characteristic is not available on this device.");
 
             if (currentDevice == null)
@@ -906,7 +906,7 @@ namespace Dashboard.Shared.Services
 
             try
             {
-                await WriteUtf8Async("7d988041-2d0b-474b-a4cb-9e36fe820a3c", "check");
+                await WriteUtf8Async(BleUuids.OtaAction, "check");
                 DebugPrint("OTA check command acknowledged successfully.");
             }
             catch (Exception ex)
@@ -934,7 +934,7 @@ namespace Dashboard.Shared.Services
         {
             await EnsureAuthenticatedAsync();
 
-            if (!HasCharacteristic("7d988041-2d0b-474b-a4cb-9e36fe820a3c"))
+            if (!HasCharacteristic(BleUuids.OtaAction))
             {
                 throw new InvalidOperationException(
                     "Reboot action characteristic is not available on this device.");
@@ -956,7 +956,7 @@ namespace Dashboard.Shared.Services
 
             try
             {
-                await WriteUtf8Async("7d988041-2d0b-474b-a4cb-9e36fe820a3c", "check");
+                await WriteUtf8Async(BleUuids.OtaAction, "check");
 
                 DebugPrint(
                     "Configuration reboot command acknowledged successfully.");
@@ -989,7 +989,7 @@ namespace Dashboard.Shared.Services
         {
             await EnsureAuthenticatedAsync();
 
-            if (!HasCharacteristic("7d988041-2d0b-474b-a4cb-9e36fe820a3c"))
+            if (!HasCharacteristic(BleUuids.OtaAction))
             {
                 throw new InvalidOperationException("OTA action characteristic is not available on this device.");
             }
@@ -1010,7 +1010,7 @@ namespace Dashboard.Shared.Services
 
             try
             {
-                await WriteUtf8Async("7d988041-2d0b-474b-a4cb-9e36fe820a3c", "install_latest");
+                await WriteUtf8Async(BleUuids.OtaAction, "install_latest");
                 DebugPrint("OTA install_latest command acknowledged successfully.");
             }
             catch (Exception ex)
@@ -1037,14 +1037,14 @@ namespace Dashboard.Shared.Services
         {
             await EnsureAuthenticatedAsync();
 
-            if (!HasCharacteristic("7d988041-2d0b-474b-a4cb-9e36fe820a3c"))
+            if (!HasCharacteristic(BleUuids.OtaAction))
             {
                 throw new InvalidOperationException("OTA action characteristic is not available on this device.");
             }
 
             DebugPrint("Clearing staged OTA release.");
 
-            await WriteUtf8WithRetryAsync("7d988041-2d0b-474b-a4cb-9e36fe820a3c", "clear_selected");
+            await WriteUtf8WithRetryAsync(BleUuids.OtaAction, "clear_selected");
 
             DebugPrint("Staged OTA release cleared.");
         }
