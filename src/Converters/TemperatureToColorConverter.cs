@@ -12,8 +12,7 @@ namespace Dashboard.Shared.Converters
             // This unboxing cast throws if the binding supplies null or any type other than
             // double.
             double temp = (double)value;
-            Brush? color = ColorHelper.TemperatureToColor(temp);
-            return color;
+            return ColorHelper.TemperatureToColor(temp);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)

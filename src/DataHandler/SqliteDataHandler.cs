@@ -80,22 +80,22 @@ namespace Dashboard.Shared.DataHandler
             using (var connection = new SqliteConnection(connectionString))
             {
 
-                string createSensorTable2 = @"CREATE TABLE IF NOT EXISTS Sensor (
+                string createSensorTable = @"CREATE TABLE IF NOT EXISTS Sensor (
                         DbId INTEGER PRIMARY KEY AUTOINCREMENT,
                         Name VARCHAR(255),
                         SensorNumber INTEGER
                     );";
                 // Dapper opens the closed connection for the call and closes it again.
-                connection.Execute(createSensorTable2);
+                connection.Execute(createSensorTable);
 
-                string createGraphDataWithUIDTable2 = @"CREATE TABLE IF NOT EXISTS TemperatureData (
+                string createTemperatureDataTable = @"CREATE TABLE IF NOT EXISTS TemperatureData (
                         DbId INTEGER PRIMARY KEY AUTOINCREMENT,
                         FoilID VARCHAR(255),
                         SensorName VARCHAR(255),
                         Temperature REAL,
                         DateTimeInsert DATETIME
                     );";
-                connection.Execute(createGraphDataWithUIDTable2);
+                connection.Execute(createTemperatureDataTable);
 
             }
         }

@@ -342,9 +342,8 @@ namespace Dashboard.Shared.Services
 
                     await DisconnectAsync(manual: false);
 
-                    DebugPrint("Waiting 5000 ms after unexpected-disconnect cleanup before reconnect.");
-                    // Gives the box time to settle after cleanup before a reconnect is requested;
-                    // the log text assumes ReconnectDelayMs is 5000.
+                    DebugPrint($"Waiting {ReconnectDelayMs} ms after unexpected-disconnect cleanup before reconnect.");
+                    // Gives the box time to settle after cleanup before a reconnect is requested.
                     await Task.Delay(ReconnectDelayMs);
 
                     // Reconnect is only requested, not performed inline, so the handler returns

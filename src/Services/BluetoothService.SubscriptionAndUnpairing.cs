@@ -41,12 +41,12 @@ namespace Dashboard.Shared.Services
 
                     DebugPrint($"ValueChanged handler attached to: {characteristic.Uuid}");
 
-                    var status0 = await characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(
+                    var status = await characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(
                         GattClientCharacteristicConfigurationDescriptorValue.Notify);
 
-                    DebugPrint($"Notify subscription result for {characteristic.Uuid}: {status0}");
+                    DebugPrint($"Notify subscription result for {characteristic.Uuid}: {status}");
 
-                    if (status0 == GattCommunicationStatus.Success)
+                    if (status == GattCommunicationStatus.Success)
                     {
                         DebugPrint($"Successfully subscribed to notify characteristic: {characteristic.Uuid}");
                     }
@@ -56,7 +56,7 @@ namespace Dashboard.Shared.Services
                         // so only characteristics whose notify configuration was accepted keep a
                         // ValueChanged handler.
                         characteristic.ValueChanged -= Characteristic_ValueChanged;
-                        DebugPrint($"Failed to subscribe to {characteristic.Uuid}: {status0}");
+                        DebugPrint($"Failed to subscribe to {characteristic.Uuid}: {status}");
                     }
                 }
                 catch (Exception ex)
@@ -287,7 +287,6 @@ namespace Dashboard.Shared.Services
                 await Task.Delay(100);
 
                 // Attempt 2: Write WITHOUT response.
-                try
                 {
                     DebugPrint(
                         $"OTA write WITHOUT response -> " +
@@ -312,10 +311,6 @@ namespace Dashboard.Shared.Services
                     throw new Exception(
                         $"OTA write failed for {uuid}. " +
                         $"Final status={status}");
-                }
-                catch
-                {
-                    throw;
                 }
             }
             finally

@@ -122,7 +122,7 @@ namespace Dashboard.Shared.Views.Navs
 
                 // Divider under each row; an exceeded reading makes it red and 2 high instead of
                 // 1.
-                var gradientBorder = new Border
+                var divider = new Border
                 {
                     Height = exceeded ? 2 : 1,
                     VerticalAlignment = System.Windows.VerticalAlignment.Bottom,
@@ -131,7 +131,7 @@ namespace Dashboard.Shared.Views.Navs
                         ? new SolidColorBrush(Color.FromRgb(239, 83, 80))
                         : new SolidColorBrush(Color.FromArgb(80, 255, 255, 255))
                 };
-                rowCell.Children.Add(gradientBorder);
+                rowCell.Children.Add(divider);
 
                 var badge = new Border
                 {
